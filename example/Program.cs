@@ -40,6 +40,7 @@ internal static class Program
             if (!Handle(line.Split(new char[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries))) continue;
             Report();
         }
+        Console.WriteLine("> end of input: the plug-in's GameObject is destroyed");
         UnityEngine.Object.Destroy(manager);
         Report();
     }
