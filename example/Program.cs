@@ -75,7 +75,8 @@ internal static class Program
                 break;
             case "clear":
                 Chat chat = _game.GetComponent<Chat>();
-                Chat.NpcText npc = chat.m_npcTexts.Find(delegate(Chat.NpcText t) { return t.m_go == Talker(argument); });
+                GameObject talker = Talker(argument);
+                Chat.NpcText npc = chat.m_npcTexts.Find(delegate(Chat.NpcText t) { return t.m_go == talker; });
                 if (npc == null) { Console.WriteLine("no text shown for " + argument); return false; }
                 chat.ClearNpcText(npc);
                 break;

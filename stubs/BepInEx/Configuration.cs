@@ -69,7 +69,7 @@ namespace BepInEx.Configuration
         private readonly Dictionary<string, string> _stored = new Dictionary<string, string>();
         private readonly List<ConfigEntryBase> _entries = new List<ConfigEntryBase>();
 
-        public ConfigFile(string configPath, bool saveOnInit)
+        public ConfigFile(string configPath)
         {
             ConfigFilePath = configPath;
             if (File.Exists(configPath))
@@ -78,12 +78,12 @@ namespace BepInEx.Configuration
                 foreach (string raw in File.ReadAllLines(configPath, Encoding.UTF8))
                 {
                     string line = raw.Trim();
+                    int split = line.IndexOf('=');
                     if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2).Trim();
-                    else if (line.Length > 0 && line[0] != '#' && line.IndexOf('=') > 0)
-                        _stored[section + "\n" + line.Substring(0, line.IndexOf('=')).Trim()] = line.Substring(line.IndexOf('=') + 1).Trim();
+                    else if (line.Length > 0 && line[0] != '#' && split > 0)
+                        _stored[section + "\n" + line.Substring(0, split).Trim()] = line.Substring(split + 1).Trim();
                 }
             }
-            if (saveOnInit) Save();
         }
 
         public string ConfigFilePath { get; private set; }

@@ -55,7 +55,7 @@ namespace BepInEx
             BepInPlugin info = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
             if (info == null) throw new InvalidOperationException(GetType().FullName + " has no BepInPlugin attribute.");
             Logger = new ManualLogSource(info.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"), false);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"));
         }
 
         protected ManualLogSource Logger { get; private set; }

@@ -30,8 +30,6 @@ namespace UnityEngine
         public override bool Equals(object other) { return other is Vector3 && this == (Vector3)other; }
 
         public override int GetHashCode() { return x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2); }
-
-        public override string ToString() { return "(" + x + ", " + y + ", " + z + ")"; }
     }
 
     public static class Mathf

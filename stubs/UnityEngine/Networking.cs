@@ -48,9 +48,10 @@ namespace UnityEngine.Networking
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
             UnityWebRequestAsyncOperation operation = new UnityWebRequestAsyncOperation();
+            string path = new Uri(url).LocalPath;
             byte[] data = null;
             string failure = null;
-            try { data = File.ReadAllBytes(new Uri(url).LocalPath); }
+            try { data = File.ReadAllBytes(path); }
             catch (Exception exception) { failure = exception.Message; }
             result = Result.InProgress;
             EngineLoop.CompleteNextFrame(operation, delegate
@@ -58,7 +59,7 @@ namespace UnityEngine.Networking
                 if (failure != null) { result = Result.ConnectionError; error = "Cannot read " + url + ": " + failure; return; }
                 if (data.Length < 4 || data[0] != 'O' || data[1] != 'g' || data[2] != 'g' || data[3] != 'S') { result = Result.DataProcessingError; error = "Not an Ogg stream: " + url; return; }
                 AudioClip clip = new AudioClip();
-                clip.name = Path.GetFileNameWithoutExtension(new Uri(url).LocalPath);
+                clip.name = Path.GetFileNameWithoutExtension(path);
                 DownloadHandlerAudioClip handler = downloadHandler as DownloadHandlerAudioClip;
                 if (handler != null) handler.Clip = clip;
                 result = Result.Success;

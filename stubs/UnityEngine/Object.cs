@@ -68,8 +68,6 @@ namespace UnityEngine
     {
         private readonly List<Component> _components = new List<Component>();
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -161,7 +159,7 @@ namespace UnityEngine
 
     public class MonoBehaviour : Component
     {
-        private static readonly Dictionary<string, MethodInfo> Messages = new Dictionary<string, MethodInfo>();
+        private static readonly Dictionary<KeyValuePair<Type, string>, MethodInfo> Messages = new Dictionary<KeyValuePair<Type, string>, MethodInfo>();
 
         /// <summary>Runs the routine up to its first yield now; EngineLoop.Step resumes it on later frames.</summary>
         public Coroutine StartCoroutine(IEnumerator routine)
@@ -173,7 +171,7 @@ namespace UnityEngine
 
         internal void Call(string message)
         {
-            string id = GetType().FullName + "." + message;
+            KeyValuePair<Type, string> id = new KeyValuePair<Type, string>(GetType(), message);
             MethodInfo method;
             if (!Messages.TryGetValue(id, out method))
             {
