@@ -95,7 +95,11 @@ namespace ValheimRussianVoiceover
                 }
                 catch (Exception exception) { VoiceoverPlugin.Log.LogWarning("Could not finish loading '" + key + "': " + exception.Message); }
             }
-            if (clip != null)
+            CacheEntry cached;
+            // A load started again after Clear can finish after the earlier one; the clip already
+            // cached stays and the later one is released.
+            if (clip != null && Loaded.TryGetValue(key, out cached) && cached.Clip != null) { UnityEngine.Object.Destroy(clip); request.Dispose(); clip = cached.Clip; }
+            else if (clip != null)
             {
                 CacheEntry entry = new CacheEntry(); entry.Clip = clip; entry.Request = request; entry.LastUsed = Time.realtimeSinceStartup;
                 Loaded[key] = entry; Trim();

@@ -46,7 +46,7 @@ namespace ValheimRussianVoiceover
                 DateTime stamp = File.Exists(_path) ? File.GetLastWriteTimeUtc(_path) : DateTime.MinValue;
                 if (stamp != _stamp) Reload(true);
             }
-            catch {}
+            catch (Exception exception) { VoiceoverPlugin.Log.LogWarning("Could not reload voice switches: " + exception.Message); }
         }
 
         /// <summary>
@@ -65,16 +65,17 @@ namespace ValheimRussianVoiceover
         }
 
         /// <summary>
-        /// Both tables are cleared first, so a key removed from the file falls back to enabled
-        /// instead of keeping its old value.
+        /// Both tables are cleared once the file is read, so a key removed from the file falls back
+        /// to enabled instead of keeping its old value, and a failed read keeps the old switches.
         /// </summary>
         private static void Reload(bool announce)
         {
+            if (!File.Exists(_path)) EnsureCanonicalConfig();
+            string[] lines = File.ReadAllLines(_path, Encoding.UTF8);
             Values.Clear();
             Rules.Clear();
-            if (!File.Exists(_path)) EnsureCanonicalConfig();
             string section = null; string subcategory = null;
-            foreach (string raw in File.ReadAllLines(_path, Encoding.UTF8))
+            foreach (string raw in lines)
             {
                 string cleanLine = raw.Trim();
                 if (cleanLine.Length == 0 || cleanLine[0] == '#' || cleanLine[0] == ';') continue;
