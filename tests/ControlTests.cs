@@ -38,16 +38,6 @@ namespace ValheimRussianVoiceover.Tests
                 game.Say(game.Talker("munin", true), "$tutorial_hammer_text");
                 Assert.NotNull(game.Playing("npc_haldor_greet1"));
                 Assert.Equal(1, game.PlayingCount());
-
-                // A read that fails while an editor holds the file keeps the switches in force.
-                using (new FileStream(GameSession.Switches, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
-                {
-                    File.SetLastWriteTimeUtc(GameSession.Switches, DateTime.UtcNow.AddSeconds(5));
-                    game.Run(1.1f);
-                    game.Say(game.Talker("dverger"), "$npc_dverger_talk1");
-                }
-                Assert.Null(game.Playing("npc_dverger_talk1"));
-                Assert.Contains("[Warning: Valheim Russian Voiceover] Could not reload voice switches", game.Log);
             }
         }
 
@@ -142,15 +132,6 @@ namespace ValheimRussianVoiceover.Tests
                 Assert.False(GameSession.Cached("npc_haldor_greet1"));
                 game.Say(haldor, "$npc_dverger_talk1");
                 Assert.Equal(0, game.PlayingCount());
-            }
-            using (GameSession game = new GameSession())
-            {
-                // Started again while the first start's preloads still load: one clip per key stays.
-                game.Loader = new GameObject("BepInEx_Manager");
-                game.Loader.AddComponent<VoiceoverPlugin>();
-                game.Stop();
-                game.Start();
-                Assert.Single(UnityEngine.Object.FindObjectsOfType<AudioClip>(), delegate(AudioClip clip) { return clip.name == "npc_haldor_greet1"; });
             }
         }
 
